@@ -1,0 +1,51 @@
+/*
+ * Builds the configuration, extractor and processor once, then runs an async delegate that refers
+ * to itself: it creates a stream client, opens a group cursor, fetches a batch and processes it.
+ * Any exception in those steps is logged, and the same delegate is handed back to
+ * EventWatcherServiceExecutor, so the next attempt starts again from a new client.
+ */
+using Event_Watcher_Participant_Client_DotNet.br.com.b3.eventwatcher.participant.client.configs;
+using Event_Watcher_Participant_Client_DotNet.br.com.b3.eventwatcher.participant.client.oci;
+using Event_Watcher_Participant_Client_DotNet.br.com.b3.eventwatcher.participant.client.processor;
+using NLog;
+
+namespace Event_Watcher_Participant_Client_DotNet.br.com.b3.eventwatcher.participant.client.services;
+
+public partial class EventWatcherService
+{
+    public static Task Main()
+    {
+        var eventWatcherConfigs = EWatcherConfigs.FromEnvironment();
+        var extractor = new OciSdkMessagesExtractor();
+        var processor = new SimpleEventWatcherMessageProcessor();
+
+        // Declared as null first so the lambda can refer to itself in its catch block.
+        Func<Task> readMessages = null;
+        readMessages = async () =>
+        {
+            try
+            {
+                extractor.streamClient = OciSdkConfigurator.ConfigureStreamClient(eventWatcherConfigs);
+                var hasCursor = await extractor.GetCursorByGroup();
+                if (hasCursor == null)
+                {
+                    // Throwing sends a missing cursor into the catch block, and so into a retry.
+                    throw new ArgumentNullException(nameof(hasCursor));
+                }
+
+                var messages = await extractor.GetMessages();
+
+                processor.ProcessAllMessages(messages);
+
+                NLog.LogManager.GetCurrentClassLogger().Info("Finish run with message quantity: {0}", messages.Count);
+            }
+            catch (Exception exception)
+            {
+                NLog.LogManager.GetCurrentClassLogger().Error(exception, "Retrying read again...");
+                await EventWatcherServiceExecutor(readMessages);
+            }
+        };
+
+        return EventWatcherServiceExecutor(readMessages);
+    }
+}
