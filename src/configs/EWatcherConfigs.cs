@@ -21,4 +21,24 @@ public class EWatcherConfigs
     /// </summary>
     public int? BatchQuantity { get; set; }
     public int? IntervalInSeconds { get; set; }
+
+    public static EWatcherConfigs FromEnvironment()
+    {
+        return new EWatcherConfigs
+        {
+            ConfigurationFilePath = Environment.GetEnvironmentVariable("CONFIGURATION_FILE_PATH"),
+            Profile = Environment.GetEnvironmentVariable("PROFILE"),
+            OciStreamOcid = Environment.GetEnvironmentVariable("OCI_STREAM_OCID"),
+            OciMessageEndpoint = Environment.GetEnvironmentVariable("OCI_MESSAGE_ENDPOINT"),
+            GroupName = Environment.GetEnvironmentVariable("GROUP_NAME"),
+            InstanceName = Environment.GetEnvironmentVariable("INSTANCE_NAME"),
+            BatchQuantity = ReadWholeNumber("BATCH_QUANTITY"),
+            IntervalInSeconds = ReadWholeNumber("INTERVAL_IN_SECONDS")
+        };
+    }
+
+    private static int? ReadWholeNumber(string variable)
+    {
+        return int.TryParse(Environment.GetEnvironmentVariable(variable), out var value) ? value : null;
+    }
 }

@@ -20,6 +20,11 @@ public partial class OciSdkMessagesExtractor
     /// Must be set before either method runs; a null client makes the awaited calls throw.
     /// </summary>
     public StreamClient streamClient { get; set; }
+
+    /// <summary>
+    /// The cursor that GetCursorByGroup obtained last; GetMessages reads from it.
+    /// </summary>
+    private string groupCursor;
     
     public async Task<List<Message>> GetMessages()
     {
@@ -68,6 +73,18 @@ public partial class OciSdkMessagesExtractor
         logger.Info("Request Id {0}", response.OpcRequestId);
         logger.Info("Cursor value {0}", response.Cursor.Value);
         
+        groupCursor = response.Cursor.Value;
         return response.Cursor.Value;
+    }
+
+    public GetMessagesRequest ConfigureDefaultGetMessagesRequest(EWatcherConfigs configs)
+    {
+        // A null BatchQuantity leaves the limit to the service's default.
+        return new GetMessagesRequest
+        {
+            StreamId = configs.OciStreamOcid,
+            Cursor = groupCursor,
+            Limit = configs.BatchQuantity
+        };
     }
 }

@@ -13,6 +13,11 @@ namespace Event_Watcher_Participant_Client_DotNet.br.com.b3.eventwatcher.partici
 
 public partial class EventWatcherService
 {
+    /// <summary>
+    /// Seconds to wait before each run when INTERVAL_IN_SECONDS is unset.
+    /// </summary>
+    private const int DefaultIntervalInSeconds = 5;
+
     public static Task Main()
     {
         var eventWatcherConfigs = EWatcherConfigs.FromEnvironment();
@@ -47,5 +52,19 @@ public partial class EventWatcherService
         };
 
         return EventWatcherServiceExecutor(readMessages);
+    }
+
+    /// <summary>
+    /// Runs readMessages once per interval for as long as the process lives; the wait comes first,
+    /// so a failed run is retried after the interval.
+    /// </summary>
+    static async Task EventWatcherServiceExecutor(Func<Task> readMessages)
+    {
+        while (true)
+        {
+            var intervalInSeconds = EWatcherConfigs.FromEnvironment().IntervalInSeconds ?? DefaultIntervalInSeconds;
+            await Task.Delay(TimeSpan.FromSeconds(intervalInSeconds));
+            await readMessages();
+        }
     }
 }
