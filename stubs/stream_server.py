@@ -1,17 +1,13 @@
 #!/usr/bin/env python3
-"""Stand-in for the OCI Streaming service (REST API 20180418), for local runs and tests.
-Python 3 standard library only; messages are kept in memory, one partition per stream.
-Usage: python3 stubs/stream_server.py PORT   (listens on 127.0.0.1)
-  POST /20180418/streams/{id}/groupCursors  {"groupName", "commitOnGet", ...} -> {"value": cursor}
-  GET  /20180418/streams/{id}/messages?cursor=C&limit=N                     -> [message, ...]
-  POST /20180418/streams/{id}/messages  {"messages": [{"key": b64 or null, "value": b64}]}"""
-import datetime, json, sys, threading, uuid
+"""Stand-in for the OCI Streaming service, in memory, one partition a stream: group cursors, gets and
+publishing. Usage: python3 stubs/stream_server.py PORT (on 127.0.0.1)"""
+import json, sys, threading, uuid
 from http.server import BaseHTTPRequestHandler, ThreadingHTTPServer
 from urllib.parse import parse_qs, urlparse
 
-streams = {}  # stream id -> messages in offset order
+streams = {}  # stream id -> messages
 groups = {}  # (stream id, group name) -> committed offset
-cursors = {}  # cursor value -> (group key, offset, commit on get)
+cursors = {}  # cursor -> (group, offset, commit on get)
 lock = threading.Lock()
 
 
@@ -19,53 +15,39 @@ class Handler(BaseHTTPRequestHandler):
     def reply(self, status, body):
         data = json.dumps(body).encode()
         self.send_response(status)
-        self.send_header("Content-Type", "application/json")
-        self.send_header("Content-Length", str(len(data)))
         self.send_header("opc-request-id", uuid.uuid4().hex)
         self.end_headers()
         self.wfile.write(data)
 
-    def route(self):
-        url = urlparse(self.path)
-        parts = url.path.strip("/").split("/")
-        if len(parts) == 4 and parts[:2] == ["20180418", "streams"]:
-            return parts[2], parts[3], parse_qs(url.query)
-        return None, None, {}
-
     def do_POST(self):
-        stream, action, _ = self.route()
-        body = json.loads(self.rfile.read(int(self.headers.get("Content-Length", 0))) or b"{}")
+        stream, action = urlparse(self.path).path.split("/")[3:5]
+        body = json.loads(self.rfile.read(int(self.headers["Content-Length"])))
         with lock:
             messages = streams.setdefault(stream, [])
             if action == "groupCursors":
                 group = (stream, body["groupName"])
                 value = uuid.uuid4().hex
-                cursors[value] = (group, groups.get(group, 0), body.get("commitOnGet", False))
+                cursors[value] = (group, groups.get(group, 0), body.get("commitOnGet"))
                 return self.reply(200, {"value": value})
-            if action == "messages":
-                entries = []
-                for message in body["messages"]:
-                    entry = {"partition": "0", "offset": len(messages),
-                             "timestamp": datetime.datetime.now(datetime.timezone.utc).isoformat()}
-                    messages.append(dict(entry, stream=stream, key=message.get("key"), value=message["value"]))
-                    entries.append(entry)
-                return self.reply(200, {"failures": 0, "entries": entries})
-        self.reply(404, {"code": "NotFound", "message": self.path})
+            for message in body["messages"]:
+                messages.append({"partition": "0", "offset": len(messages), "key": message["key"], "value": message["value"]})
+        self.reply(200, {"failures": 0})
 
     def do_GET(self):
-        stream, action, query = self.route()
-        if action != "messages":
-            return self.reply(404, {"code": "NotFound", "message": self.path})
+        url = urlparse(self.path)
+        query = parse_qs(url.query)
         with lock:
             cursor = cursors.get(query.get("cursor", [""])[0])
             if cursor is None:
-                return self.reply(400, {"code": "InvalidParameter", "message": "unknown cursor"})
+                return self.reply(400, {"message": "unknown cursor"})
             group, offset, commit_on_get = cursor
-            batch = streams.get(stream, [])[offset:offset + int(query.get("limit", ["10000"])[0])]
+            batch = streams.get(url.path.split("/")[3], [])[offset:offset + int(query.get("limit", [10000])[0])]
             if commit_on_get:
                 groups[group] = offset + len(batch)
         self.reply(200, batch)
 
 
 if __name__ == "__main__":
-    ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler).serve_forever()
+    server = ThreadingHTTPServer(("127.0.0.1", int(sys.argv[1])), Handler)
+    print("Listening on", server.server_address, flush=True)
+    server.serve_forever()

@@ -21,9 +21,7 @@ public partial class OciSdkMessagesExtractor
     /// </summary>
     public StreamClient streamClient { get; set; }
 
-    /// <summary>
-    /// The cursor that GetCursorByGroup obtained last; GetMessages reads from it.
-    /// </summary>
+    // Set by GetCursorByGroup, read by GetMessages.
     private string groupCursor;
     
     public async Task<List<Message>> GetMessages()

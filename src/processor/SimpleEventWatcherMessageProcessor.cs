@@ -21,7 +21,6 @@ public partial class SimpleEventWatcherMessageProcessor
 
     public void ProcessMessage(Message message)
     {
-        // A message may have no key.
         var key = message.Key == null ? null : Encoding.UTF8.GetString(message.Key);
 
         logger.Info("Message at partition {0}, offset {1}, key {2}, value {3}",

@@ -55,8 +55,7 @@ public partial class EventWatcherService
     }
 
     /// <summary>
-    /// Runs readMessages once per interval for as long as the process lives; the wait comes first,
-    /// so a failed run is retried after the interval.
+    /// Waits the interval, then runs readMessages, for as long as the process lives.
     /// </summary>
     static async Task EventWatcherServiceExecutor(Func<Task> readMessages)
     {

@@ -1,11 +1,8 @@
 /*
- * Stand-in for OCI.DotNetSDK.Streaming, which the NuGet registry here does not serve: only the
- * members src/ calls. StreamClient speaks HTTP + JSON to the endpoint in the shape of the OCI
- * Streaming REST API (version 20180418), as stubs/stream_server.py answers it. Requests are not
- * signed, and a failed status throws.
+ * Stand-in for OCI.DotNetSDK.Streaming, which the registry here does not serve: the members src/
+ * calls, over HTTP + JSON in the shape of the OCI Streaming REST API. Requests are not signed.
  */
 using System.Net.Http.Json;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Oci.Common;
@@ -36,8 +33,7 @@ namespace Oci.StreamingService
         public async Task<CreateGroupCursorResponse> CreateGroupCursor(CreateGroupCursorRequest request)
         {
             var body = JsonSerializer.Serialize(request.CreateGroupCursorDetails, Json);
-            var response = await HttpClient.PostAsync(StreamPath(request.StreamId) + "/groupCursors",
-                new StringContent(body, Encoding.UTF8, "application/json"));
+            var response = await HttpClient.PostAsync(StreamPath(request.StreamId) + "/groupCursors", new StringContent(body));
             return new CreateGroupCursorResponse
             {
                 Cursor = await Read<Cursor>(response),
@@ -54,7 +50,7 @@ namespace Oci.StreamingService
 
         private string StreamPath(string streamId)
         {
-            return endpoint + "/20180418/streams/" + Uri.EscapeDataString(streamId);
+            return endpoint + "/20180418/streams/" + streamId;
         }
 
         private static async Task<T> Read<T>(HttpResponseMessage response)
