@@ -30,7 +30,7 @@ class Handler(BaseHTTPRequestHandler):
                 cursors[value] = (group, groups.get(group, 0), body.get("commitOnGet"))
                 return self.reply(200, {"value": value})
             for message in body["messages"]:
-                messages.append({"partition": "0", "offset": len(messages), "key": message["key"], "value": message["value"]})
+                messages.append({"partition": "0", "offset": len(messages), "key": message.get("key"), "value": message["value"]})
         self.reply(200, {"failures": 0})
 
     def do_GET(self):
