@@ -30,6 +30,7 @@ public partial class EventWatcherService
         {
             try
             {
+                extractor.streamClient?.Dispose();
                 extractor.streamClient = OciSdkConfigurator.ConfigureStreamClient(eventWatcherConfigs);
                 var hasCursor = await extractor.GetCursorByGroup();
                 if (hasCursor == null)

@@ -13,7 +13,7 @@ using Oci.StreamingService.Responses;
 
 namespace Oci.StreamingService
 {
-    public class StreamClient
+    public class StreamClient : IDisposable
     {
         private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
         private static readonly HttpClient HttpClient = new();
@@ -46,6 +46,10 @@ namespace Oci.StreamingService
             var response = await HttpClient.GetAsync(StreamPath(request.StreamId) + "/messages?cursor="
                 + Uri.EscapeDataString(request.Cursor) + (request.Limit == null ? "" : "&limit=" + request.Limit));
             return new GetMessagesResponse { Items = await Read<List<Message>>(response) };
+        }
+
+        public void Dispose()
+        {
         }
 
         private string StreamPath(string streamId)
