@@ -32,11 +32,11 @@ public partial class EventWatcherService
             {
                 extractor.streamClient?.Dispose();
                 extractor.streamClient = OciSdkConfigurator.ConfigureStreamClient(eventWatcherConfigs);
-                var hasCursor = await extractor.GetCursorByGroup();
-                if (hasCursor == null)
+                var cursor = await extractor.GetCursorByGroup();
+                if (cursor == null)
                 {
                     // Throwing sends a missing cursor into the catch block, and so into a retry.
-                    throw new ArgumentNullException(nameof(hasCursor));
+                    throw new ArgumentNullException(nameof(cursor));
                 }
 
                 var messages = await extractor.GetMessages();
