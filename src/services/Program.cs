@@ -43,11 +43,11 @@ public partial class EventWatcherService
 
                 processor.ProcessAllMessages(messages);
 
-                NLog.LogManager.GetCurrentClassLogger().Info("Finish run with message quantity: {0}", messages.Count);
+                LogManager.GetCurrentClassLogger().Info("Finish run with message quantity: {0}", messages.Count);
             }
             catch (Exception exception)
             {
-                NLog.LogManager.GetCurrentClassLogger().Error(exception, "Retrying read again...");
+                LogManager.GetCurrentClassLogger().Error(exception, "Retrying read again...");
                 await EventWatcherServiceExecutor(readMessages);
             }
         };
